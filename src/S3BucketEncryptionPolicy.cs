@@ -16,6 +16,7 @@ using Amazon.S3.Model;
 using System.Net;
 using TorroZo.Restme;
 using TorroZo.Restme.Abstractions;
+using ObjectLockMode = TorroZo.Restme.Abstractions.ObjectLockMode;
 
 namespace TorroZo.Providers;
 
