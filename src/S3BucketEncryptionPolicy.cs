@@ -249,8 +249,8 @@ public class S3BucketEncryptionPolicy : IBucketEncryptionPolicy
                     // The existence-check failure is appended to the original evidence; a 403
                     // there adds "; bucket existence check: HTTP 403 Forbidden, error code ..."
                     // after the first error.
-                    evidence += checkEx is AmazonS3Exception cs
-                        ? $"; bucket existence check: HTTP {(int)cs.StatusCode} {cs.StatusCode}, error code {cs.ErrorCode ?? "none"}"
+                    evidence += checkEx is AmazonS3Exception checkS3Ex
+                        ? $"; bucket existence check: HTTP {(int)checkS3Ex.StatusCode} {checkS3Ex.StatusCode}, error code {checkS3Ex.ErrorCode ?? "none"}"
                         : "; bucket existence check failed: " + checkEx.GetType().Name;
                 }
             }
@@ -428,8 +428,8 @@ public class S3BucketEncryptionPolicy : IBucketEncryptionPolicy
             // from this re-read also sends control to the existence check and possible creation.
             await VerifyObjectLockAsync(bucketName, modeValue, retentionDays, cancellationToken);
         }
-        catch(AmazonS3Exception ns) when(ns.StatusCode == HttpStatusCode.NotFound
-            || (ns.ErrorCode ?? string.Empty).Contains("NoSuchObjectLockConfiguration", StringComparison.OrdinalIgnoreCase))
+        catch(AmazonS3Exception missingEx) when(missingEx.StatusCode == HttpStatusCode.NotFound
+            || (missingEx.ErrorCode ?? string.Empty).Contains("NoSuchObjectLockConfiguration", StringComparison.OrdinalIgnoreCase))
         {
             // Either the bucket does not exist or it has no Object Lock configuration.
             // Check existence to tell the two apart.
